@@ -138,6 +138,14 @@ namespace DigiLightConf.Tests
 			return Find<NumericUpDown>(name).Value;
 		}
 
+		/// <summary>
+		/// Red, green, blue, white, fade time and auto value, as the window shows them.
+		/// </summary>
+		private decimal[] Values()
+		{
+			return new[] { Value("redValue"), Value("greenValue"), Value("blueValue"), Value("whiteValue"), Value("timeValue"), Value("autoValue") };
+		}
+
 		private bool Checked(string name)
 		{
 			return Find<CheckBox>(name).Checked;
@@ -163,7 +171,7 @@ namespace DigiLightConf.Tests
 			Start();
 			Connect();
 			Assert.Equal(1, Find<ComboBox>("sceneCombo").SelectedIndex);
-			Assert.Equal(new decimal[] { 200, 100, 0, 5, 100, 2 }, new[] { Value("redValue"), Value("greenValue"), Value("blueValue"), Value("whiteValue"), Value("timeValue"), Value("autoValue") });
+			Assert.Equal(new decimal[] { 200, 100, 0, 5, 100, 2 }, Values());
 			Assert.True(Radio("radioSceneStartOn") && Radio("radioSceneDoneOff"));
 			Assert.Equal(200, Find<TrackBar>("redTrack").Value);
 			Assert.True(Find<Button>("storeButton").Enabled);
@@ -261,7 +269,7 @@ namespace DigiLightConf.Tests
 			Start();
 			Connect();
 			Find<Button>("defaultButton").PerformClick();
-			Assert.Equal(new decimal[] { 0, 0, 40, 3, 250, 3 }, new[] { Value("redValue"), Value("greenValue"), Value("blueValue"), Value("whiteValue"), Value("timeValue"), Value("autoValue") });
+			Assert.Equal(new decimal[] { 0, 0, 40, 3, 250, 3 }, Values());
 			Assert.False(Checked("checkSceneStart") || Checked("checkSceneDone"));
 			Assert.DoesNotContain(Sent(), command => command.StartsWith("S"));
 		}
