@@ -9,8 +9,7 @@ shim="$PWD/bin/modemlines.so"
 [ -n "$DISPLAY" ] || display="xvfb-run -a"
 if [ "$1" = test ]; then
 	dotnet build tests -nologo -v q
-	export MONO_REGISTRY_PATH="$(mktemp -d)"
-	LD_PRELOAD="$shim" $display mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net452/xunit.console.exe" tests/bin/Debug/net48/DigiLightConf.Tests.dll -parallel none
+	HOME="$(mktemp -d)" LD_PRELOAD="$shim" $display mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net452/xunit.console.exe" tests/bin/Debug/net48/DigiLightConf.Tests.dll -parallel none
 else
 	dotnet build src -nologo -v q
 	python3 stubs/controller.py "${2:-/dev/ttyUSB0}" &

@@ -531,7 +531,7 @@ namespace DigiLightConf
 		private const int OUT_OFF_START = 4;
 		private const int OUT_OFF_DONE = 8;
 
-		private RegistryKey regkey = Registry.LocalMachine.OpenSubKey(KEY_DigiLEDs, true);
+		private RegistryKey regkey = Registry.CurrentUser.OpenSubKey(KEY_DigiLEDs, true);
 		private const string KEY_DigiLEDs = "SOFTWARE\\VelteTix\\DigiLEDs";
 
 		public MainForm()
@@ -564,9 +564,8 @@ namespace DigiLightConf
 
 			// Create registry entry
 			if (regkey == null) {
-				// Writing under LocalMachine needs elevated rights. If CreateSubKey throws here,
-				// the form is never constructed.
-				regkey = Registry.LocalMachine.CreateSubKey(KEY_DigiLEDs);
+				// The key is kept per user, which a user without administrator rights may write.
+				regkey = Registry.CurrentUser.CreateSubKey(KEY_DigiLEDs);
 				regkey.SetValue("lastCommPort", "");
 			}
 		}

@@ -14,7 +14,7 @@ namespace DigiLightConf.Tests
 {
 	/// <summary>
 	/// Each test starts stubs/controller.py on a link of its own and drives MainForm as Program
-	/// creates it; the test command runs them under Xvfb with a fresh registry folder.
+	/// creates it; the test command runs them under Xvfb with a fresh home folder.
 	/// </summary>
 	public class MainFormTests : IDisposable
 	{
@@ -26,7 +26,7 @@ namespace DigiLightConf.Tests
 
 		public MainFormTests()
 		{
-			Registry.LocalMachine.DeleteSubKeyTree(Key, false);
+			Registry.CurrentUser.DeleteSubKeyTree(Key, false);
 		}
 
 		public void Dispose()
@@ -161,7 +161,7 @@ namespace DigiLightConf.Tests
 		{
 			Start();
 			Assert.Contains(Port, Find<ComboBox>("comCombo").Items.Cast<string>());
-			Assert.Equal("", Registry.LocalMachine.OpenSubKey(Key).GetValue("lastCommPort"));
+			Assert.Equal("", Registry.CurrentUser.OpenSubKey(Key).GetValue("lastCommPort"));
 			Assert.False(Find<Button>("defaultButton").Enabled);
 		}
 
@@ -175,14 +175,14 @@ namespace DigiLightConf.Tests
 			Assert.True(Radio("radioSceneStartOn") && Radio("radioSceneDoneOff"));
 			Assert.Equal(200, Find<TrackBar>("redTrack").Value);
 			Assert.True(Find<Button>("storeButton").Enabled);
-			Assert.Equal(Port, Registry.LocalMachine.OpenSubKey(Key).GetValue("lastCommPort"));
+			Assert.Equal(Port, Registry.CurrentUser.OpenSubKey(Key).GetValue("lastCommPort"));
 			Assert.Equal(new[] { "P0", "V1" }, Sent().FindAll(command => command.StartsWith("P") || command.StartsWith("V")));
 		}
 
 		[Fact]
 		public void StartReconnectsToRememberedPort()
 		{
-			Registry.LocalMachine.CreateSubKey(Key).SetValue("lastCommPort", Port);
+			Registry.CurrentUser.CreateSubKey(Key).SetValue("lastCommPort", Port);
 			Start();
 			Assert.Equal(Port, Find<ComboBox>("comCombo").Text);
 			Assert.Equal(200, Value("redValue"));
