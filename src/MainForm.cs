@@ -814,15 +814,27 @@ namespace DigiLightConf
 				}
 			}
 
-			askForValues();
-			lastSelectedScene = sceneCombo.SelectedIndex;
-			isDirty = false;
+			try {
+				askForValues();
+				lastSelectedScene = sceneCombo.SelectedIndex;
+				isDirty = false;
+			}
+			catch (TimeoutException) {
+				// The values shown still belong to the scene left, so that scene stays selected.
+				sceneCombo.SelectedIndex = lastSelectedScene;
+				MessageBox.Show(this, string.Format(Properties.Resources.errorNoDigiLightsPresent, serialPort.PortName), string.Format(Properties.Resources.errorCannotCommunicate, serialPort.PortName));
+			}
 		}
 
 		private void reloadButton_Click(object sender, EventArgs e)
 		{
-			askForValues();
-			isDirty = false;
+			try {
+				askForValues();
+				isDirty = false;
+			}
+			catch (TimeoutException) {
+				MessageBox.Show(this, string.Format(Properties.Resources.errorNoDigiLightsPresent, serialPort.PortName), string.Format(Properties.Resources.errorCannotCommunicate, serialPort.PortName));
+			}
 		}
 
 		private void storeButton_Click(object sender, EventArgs e)
@@ -915,8 +927,8 @@ namespace DigiLightConf
 		private string readPort(string command)
 		{
 			serialPort.WriteLine(command);
-			// ReadLine throws TimeoutException after one second with no reply. The connect handler
-			// reports that as no device being present.
+			// ReadLine throws TimeoutException after one second with no reply. The connect, scene and
+			// reload handlers report that as no device being present.
 			return serialPort.ReadLine().Replace('\r', ' ');
 		}
 
@@ -988,6 +1000,7 @@ namespace DigiLightConf
 							}
 						}
 						catch(ArgumentOutOfRangeException) {}
+						catch(FormatException) {}
 					}
 				}
 			}

@@ -248,6 +248,10 @@ namespace DigiLightConf.Tests
 			Find<ComboBox>("sceneCombo").SelectedIndex = 1;
 			Call("sceneCombo_SelectionChangeCommitted");
 			Assert.Equal(33, Value("redValue"));
+			Process.Start("kill", "-STOP " + controller.Id).WaitForExit();
+			Find<ComboBox>("sceneCombo").SelectedIndex = 0;
+			Assert.Equal("Cannot communicate with " + Port, Answer(DialogResult.OK, () => Call("sceneCombo_SelectionChangeCommitted")));
+			Assert.Equal(1, Find<ComboBox>("sceneCombo").SelectedIndex);
 		}
 
 		[Fact]
@@ -261,6 +265,8 @@ namespace DigiLightConf.Tests
 			Find<NumericUpDown>("redValue").Value = 6;
 			Find<Button>("reloadButton").PerformClick();
 			Assert.Equal(5, Value("redValue"));
+			Process.Start("kill", "-STOP " + controller.Id).WaitForExit();
+			Assert.Equal("Cannot communicate with " + Port, Answer(DialogResult.OK, Find<Button>("reloadButton").PerformClick));
 		}
 
 		[Fact]
