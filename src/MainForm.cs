@@ -951,6 +951,10 @@ namespace DigiLightConf
 						sceneCombo.Text = sceneCombo.Items[scene] as string;
 						lastSelectedScene = scene;
 						break;
+					default:
+						// Any other reply selects the first scene too.
+						sceneCombo.SelectedIndex = lastSelectedScene = 0;
+						break;
 				}
 			}
 		}
