@@ -62,7 +62,6 @@ namespace DigiLightConf
 		private void InitializeComponent()
 		{
 			this.components = new System.ComponentModel.Container();
-			Label label1;
 			ComponentResourceManager resources = new ComponentResourceManager(typeof(MainForm));
 			this.label10 = new System.Windows.Forms.Label();
 			this.serialPort = new System.IO.Ports.SerialPort(this.components);
@@ -94,7 +93,7 @@ namespace DigiLightConf
 			this.labelTransparent = new System.Windows.Forms.Label();
 			this.panel1 = new System.Windows.Forms.Panel();
 			this.panel2 = new System.Windows.Forms.Panel();
-			label1 = new System.Windows.Forms.Label();
+			Label label1 = new System.Windows.Forms.Label();
 			Label label2 = new System.Windows.Forms.Label();
 			Label label3 = new System.Windows.Forms.Label();
 			Label label4 = new System.Windows.Forms.Label();
